@@ -1,0 +1,7 @@
+namespace ChannelManagerPortal
+{
+    public partial class Booking
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
