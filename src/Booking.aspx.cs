@@ -208,6 +208,8 @@ namespace ChannelManagerPortal
 
                     AuthUserID = dt2.Rows[0]["ML_AT"].ToString().Trim();
                     AuthPwd = dt2.Rows[0]["ML_PS"].ToString().Trim();
+                    FromEmailID = dt2.Rows[0]["DF_FR"].ToString().Trim();
+                    ToEmailID = dt2.Rows[0]["DF_BC"].ToString().Trim();
 
                     if (dt2.Rows[0]["NW1_IND"].ToString().Trim() != "")
                         SSLInd = Convert.ToInt32(dt2.Rows[0]["NW1_IND"].ToString().Trim());
@@ -821,7 +823,7 @@ namespace ChannelManagerPortal
                                         ObjXml.smchkIn = chkIn;
                                         ObjXml.smchkOut = chkOut;
                                         ObjXml.smHotelNm = HotelName;
-                                        ObjXml.SendMail(strResError1, "", SMTPIP, SMTPPort, mailAuth, AuthUserID, AuthPwd, FromEmailID, ToEmailID, CC1, BCC, SSLInd, strfile, isTLS);
+                                        ObjXml.SendMail(strResError1, "", SMTPIP, SMTPPort, mailAuth, AuthUserID, AuthPwd, FromEmailID, ToEmailID, CC1, BCC, SSLInd, strfile, isTls);
                                     }
                                 }
                             }
@@ -887,7 +889,7 @@ namespace ChannelManagerPortal
                                     ObjXml.smchkIn = chkIn;
                                     ObjXml.smchkOut = chkOut;
                                     ObjXml.smHotelNm = HotelName;
-                                    ObjXml.SendMail(strResError1, "", SMTPIP, SMTPPort, mailAuth, AuthUserID, AuthPwd, FromEmailID, ToEmailID, CC1, BCC, SSLInd, strfile, isTLS);
+                                    ObjXml.SendMail(strResError1, "", SMTPIP, SMTPPort, mailAuth, AuthUserID, AuthPwd, FromEmailID, ToEmailID, CC1, BCC, SSLInd, strfile, isTls);
                                 }
                                 if (intStatus == 5)
                                 {

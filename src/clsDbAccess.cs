@@ -15,6 +15,7 @@ namespace ChannelManagerPortal
         public clsDbAccess(string conString)
         {
             con.ConnectionString = conString;
+            this.conString = conString;
         }
 
         #region "Select"

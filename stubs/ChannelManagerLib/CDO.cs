@@ -74,9 +74,15 @@ namespace CDO
         {
             Fields wFields = Configuration.Fields;
             using (SmtpClient wSmtp = new SmtpClient(wFields.fnValue("smtpserver"), Convert.ToInt32(wFields.fnValue("smtpserverport"))))
-            using (MailMessage wMsg = new MailMessage(From, To, Subject, HTMLBody))
+            using (MailMessage wMsg = new MailMessage(From, To, Subject, MimeFormatted ? "" : HTMLBody))
             {
                 wMsg.IsBodyHtml = true;
+                if (MimeFormatted)
+                {
+                    AlternateView wHtml = AlternateView.CreateAlternateViewFromString(HTMLBody, null, "text/html");
+                    wHtml.TransferEncoding = System.Net.Mime.TransferEncoding.Base64;
+                    wMsg.AlternateViews.Add(wHtml);
+                }
                 wSmtp.EnableSsl = wFields.fnValue("smtpusessl") == "True";
                 if (wFields.fnValue("smtpauthenticate") == "True")
                     wSmtp.Credentials = new NetworkCredential(wFields.fnValue("sendusername"), wFields.fnValue("sendpassword"));
