@@ -2,7 +2,6 @@
 // into the PMS tables of the hotel database (stubs/data/Pms.sql), records the GDS log and posts
 // inventory and rates to the channel manager.
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
@@ -64,6 +63,15 @@ namespace ChannelManagerLib
         protected static string fnNow()
         {
             return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+        }
+
+        protected static XmlElement fnAdd(XmlElement wParent, string wName, params string[] wAttrs)
+        {
+            XmlElement wEle = wParent.OwnerDocument.CreateElement(wName);
+            for (int i = 0; i + 1 < wAttrs.Length; i += 2)
+                wEle.SetAttribute(wAttrs[i], wAttrs[i + 1]);
+            wParent.AppendChild(wEle);
+            return wEle;
         }
     }
     #endregion
@@ -246,15 +254,6 @@ namespace ChannelManagerLib
             return wDoc.OuterXml;
         }
 
-        internal static XmlElement fnAdd(XmlElement wParent, string wName, params string[] wAttrs)
-        {
-            XmlElement wEle = wParent.OwnerDocument.CreateElement(wName);
-            for (int i = 0; i + 1 < wAttrs.Length; i += 2)
-                wEle.SetAttribute(wAttrs[i], wAttrs[i + 1]);
-            wParent.AppendChild(wEle);
-            return wEle;
-        }
-
         protected static string fnAttr(XmlDocument wDoc, string wTag, string wAttr)
         {
             XmlNodeList wList = wDoc.GetElementsByTagName(wTag);
@@ -372,23 +371,23 @@ namespace ChannelManagerLib
             wRq.SetAttribute("TimeStamp", fnNow());
             wRq.SetAttribute("Version", "1.0");
             wDoc.AppendChild(wRq);
-            clsInterBooking.fnAdd(clsInterBooking.fnAdd(clsInterBooking.fnAdd(wRq, "POS"), "Source"), "RequestorID",
+            fnAdd(fnAdd(fnAdd(wRq, "POS"), "Source"), "RequestorID",
                 "ID", wChnl.Rows[0]["USER_ID"].ToString().Trim(), "MessagePassword", wChnl.Rows[0]["USER_PWD"].ToString().Trim());
-            XmlElement wMsgs = clsInterBooking.fnAdd(wRq, wInv ? "AvailStatusMessages" : "RateAmountMessages", "HotelCode", wHotelCd);
+            XmlElement wMsgs = fnAdd(wRq, wInv ? "AvailStatusMessages" : "RateAmountMessages", "HotelCode", wHotelCd);
             foreach (DataRow wRow in wRows.Rows)
             {
                 string wDt = Convert.ToDateTime(wRow[wInv ? "INV_DT" : "RATE_DT"].ToString(), CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
                 if (wInv)
                 {
-                    XmlElement wMsg = clsInterBooking.fnAdd(wMsgs, "AvailStatusMessage", "BookingLimit", wRow["AVAIL"].ToString());
-                    clsInterBooking.fnAdd(wMsg, "StatusApplicationControl", "Start", wDt, "End", wDt, "InvTypeCode", wRow["ROOM_TYPE"].ToString().Trim());
+                    XmlElement wMsg = fnAdd(wMsgs, "AvailStatusMessage", "BookingLimit", wRow["AVAIL"].ToString());
+                    fnAdd(wMsg, "StatusApplicationControl", "Start", wDt, "End", wDt, "InvTypeCode", wRow["ROOM_TYPE"].ToString().Trim());
                 }
                 else
                 {
-                    XmlElement wMsg = clsInterBooking.fnAdd(wMsgs, "RateAmountMessage");
-                    clsInterBooking.fnAdd(wMsg, "StatusApplicationControl", "Start", wDt, "End", wDt, "InvTypeCode", wRow["ROOM_TYPE"].ToString().Trim(), "RatePlanCode", wRow["RATE_PLAN"].ToString().Trim());
-                    XmlElement wRate = clsInterBooking.fnAdd(clsInterBooking.fnAdd(wMsg, "Rates"), "Rate");
-                    clsInterBooking.fnAdd(clsInterBooking.fnAdd(wRate, "BaseByGuestAmts"), "BaseByGuestAmt",
+                    XmlElement wMsg = fnAdd(wMsgs, "RateAmountMessage");
+                    fnAdd(wMsg, "StatusApplicationControl", "Start", wDt, "End", wDt, "InvTypeCode", wRow["ROOM_TYPE"].ToString().Trim(), "RatePlanCode", wRow["RATE_PLAN"].ToString().Trim());
+                    XmlElement wRate = fnAdd(fnAdd(wMsg, "Rates"), "Rate");
+                    fnAdd(fnAdd(wRate, "BaseByGuestAmts"), "BaseByGuestAmt",
                         "AmountAfterTax", Convert.ToDecimal(wRow["AMOUNT"]).ToString("0.00", CultureInfo.InvariantCulture));
                 }
             }
