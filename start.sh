@@ -41,8 +41,16 @@ run sqlserver dotnet "$ROOT/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll" --d
     --seed "PORTAL=$ROOT/src/App_Data/Portal.sql,$ROOT/stubs/data/PortalData.sql" \
     --seed "HOTELS=$ROOT/src/App_Data/Hotel.sql,$ROOT/stubs/data/Pms.sql,$ROOT/stubs/data/HotelData.sql"
 run channel dotnet "$ROOT/stubs/ChannelManager/bin/Debug/net10.0/ChannelManager.dll" --inbox "$RUN/inbox" --hotels "$ROOT/stubs/ChannelManager/hotels.txt"
-run smtp /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail"
-MONO_IOMAP=all run fastcgi fastcgi-mono-server4 /applications=/:"$ROOT/src/" /socket=tcp:127.0.0.1:9000
+# The SMTP stand-in's certificate, trusted by the site's Mono through a user store in the run folder.
+mkdir -p "$RUN/tls"
+if [ ! -f "$RUN/tls/cert.pem" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$RUN/tls/key.pem" -out "$RUN/tls/cert.pem" \
+        -subj "/CN=127.0.0.1" -addext "subjectAltName=IP:127.0.0.1" 2>/dev/null
+    XDG_CONFIG_HOME="$RUN/tls" cert-sync --quiet --user "$RUN/tls/cert.pem"
+fi
+run smtp /usr/bin/python3 "$ROOT/stubs/smtp.py" "$RUN/mail" "$RUN/tls/cert.pem" "$RUN/tls/key.pem" \
+    "${SMTP_USER:-mailer}" "${SMTP_PASSWORD:-mailpass}"
+XDG_CONFIG_HOME="$RUN/tls" MONO_IOMAP=all run fastcgi fastcgi-mono-server4 /applications=/:"$ROOT/src/" /socket=tcp:127.0.0.1:9000
 
 cat > "$RUN/nginx/nginx.conf" <<CONF
 worker_processes 1;

@@ -46,12 +46,15 @@ public class BookingTests(SiteFixture site)
     }
 
     [Theory]
-    [InlineData("", "Content-Type: text/plain")]                  // WinMail
-    [InlineData("mailer", "Content-Type: multipart/alternative")] // CDO
-    public async Task Sth_refused_booking_is_marked_9_and_mailed(string mailUser, string mailKind)
+    [InlineData("", "", "0", "Content-Type: text/plain")]                     // WinMail
+    [InlineData("mailer", "", "0", "Content-Type: multipart/alternative")]    // CDO
+    [InlineData("mailer", "mailpass", "2", "Content-Type: text/html")]        // STARTTLS and AUTH as the SMTP stand-in's user
+    [InlineData("mailer", "wrong", "2", null)]                                // AUTH refused: no mail
+    public async Task Sth_refused_booking_is_marked_9_and_mailed(string mailUser, string mailPwd, string tls, string mailKind)
     {
-        string id = "SR" + site.Tag + mailUser.Length, answer = null;
-        site.Hotel("UPDATE FO_CONTROL SET ML_AT=@p0 WHERE COMPANY_ID='H001'", mailUser);
+        string id = "SR" + site.Tag + mailUser.Length + mailPwd.Length, answer = null;
+        site.Hotel("UPDATE FO_CONTROL SET ML_AT=@p0, ML_PS=@p1 WHERE COMPANY_ID='H001'", mailUser, mailPwd);
+        site.Hotel("UPDATE FO_CONT SET S16_IND=@p0 WHERE COMPANY_ID='H001'", tls);
         string[] mails;
         try
         {
@@ -59,11 +62,17 @@ public class BookingTests(SiteFixture site)
         }
         finally
         {
-            site.Hotel("UPDATE FO_CONTROL SET ML_AT='' WHERE COMPANY_ID='H001'");
+            site.Hotel("UPDATE FO_CONTROL SET ML_AT='', ML_PS='' WHERE COMPANY_ID='H001'");
+            site.Hotel("UPDATE FO_CONT SET S16_IND='0' WHERE COMPANY_ID='H001'");
         }
         Assert.Contains("<Error Type=\"3\" ShortText=\"Tariff Not Available\" />", answer);
         Assert.Equal(9, Status(id));
         Assert.NotNull(site.ReservationFile($"ERR_RESPOST_STH_STH01_H001_{id}.xml"));
+        if (mailKind == null)
+        {
+            Assert.Empty(mails);
+            return;
+        }
         string mail = Assert.Single(mails);
         Assert.Contains("From: reservations@seabreeze.test", mail);
         Assert.Contains("To: frontoffice@seabreeze.test", mail);
