@@ -8,14 +8,14 @@ set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN=$(mkdir -p "${RUN_DIR:-$ROOT/run}" && cd "${RUN_DIR:-$ROOT/run}" && pwd)
 
+stop() { [ -f "$RUN/pids" ] && kill $(cat "$RUN/pids") 2>/dev/null || true; }
 if [ "${1:-}" = "stop" ]; then
-    [ -f "$RUN/pids" ] && kill $(cat "$RUN/pids") 2>/dev/null || true
+    stop
     exit 0
 fi
 
 mkdir -p "$RUN/logs" "$RUN/nginx"
 : > "$RUN/pids"
-stop() { kill $(cat "$RUN/pids") 2>/dev/null || true; }
 trap stop EXIT
 trap 'exit 130' INT TERM
 

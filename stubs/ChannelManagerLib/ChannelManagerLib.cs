@@ -233,11 +233,7 @@ namespace ChannelManagerLib
             wRs.SetAttribute("Version", "1.0");
             wDoc.AppendChild(wRs);
             if (wError != "")
-            {
-                XmlElement wErr = fnAdd(fnAdd(wRs, "Errors"), "Error");
-                wErr.SetAttribute("Type", "3");
-                wErr.SetAttribute("ShortText", wError);
-            }
+                fnAdd(fnAdd(wRs, "Errors"), "Error", "Type", "3", "ShortText", wError);
             else if (crResMode == "C")
             {
                 fnAdd(wRs, "Success");

@@ -83,7 +83,7 @@ class TdsSession
                 {
                     case PKT_PRELOGIN: fnPrelogin(wOut); break;
                     case PKT_LOGIN7: fnLogin(wData, wOut); break;
-                    case PKT_BATCH: fnExecute(Encoding.Unicode.GetString(wData, fnSkipHeaders(wData), wData.Length - fnSkipHeaders(wData)), null, wOut); break;
+                    case PKT_BATCH: fnExecute(Encoding.Unicode.GetString(wData[fnSkipHeaders(wData)..]), null, wOut); break;
                     case PKT_RPC: fnRpc(wData, wOut); break;
                     case PKT_TM: fnTransaction(wData, wOut); break;
                     case PKT_ATTN: fnDone(wOut, DONE_ATTN, 0, 0); break;
