@@ -29,7 +29,9 @@ namespace ChannelManagerPortal
         #region "Send Data to given URL"
         protected void btnPost_Click(object sender, EventArgs e)
         {
-            if (txtPostUrl.Text != "")
+            Uri postUri;
+            if (txtPostUrl.Text != "" && Uri.TryCreate(txtPostUrl.Text.Trim(), UriKind.Absolute, out postUri)
+                && Array.IndexOf(System.Configuration.ConfigurationManager.AppSettings["POSTHOSTS"].Split(','), postUri.GetLeftPart(UriPartial.Authority)) >= 0)
             {
                 string sInputData = txtData.Text.Trim();
                 string sRes = cHttpPost.wHttpPost(txtPostUrl.Text.Trim(), sInputData);

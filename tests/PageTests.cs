@@ -14,7 +14,7 @@ public class PageTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task BookTest_posts_its_text_to_the_url_and_shows_the_answer_but_not_without_a_url()
+    public async Task BookTest_posts_its_text_to_the_url_and_shows_the_answer_but_not_without_a_listed_url()
     {
         string rq = "<OTA_HotelAvailNotifRQ EchoToken=\"BT1\" Version=\"1.0\"><POS><Source><RequestorID ID=\"sthuser\" MessagePassword=\"sthpass\"/></Source></POS>" +
             "<AvailStatusMessages HotelCode=\"STH01\"/></OTA_HotelAvailNotifRQ>";
@@ -25,10 +25,13 @@ public class PageTests(SiteFixture site)
         Assert.Contains(WebUtility.HtmlEncode("<OTA_HotelAvailNotifRS Version=\"1.0\""), page);
         Assert.Contains("EchoToken=&quot;BT1&quot;&gt;&lt;Success /&gt;", page);
 
-        sent = await site.Received(site.Inbox, async () =>
-            page = await site.Submit("BookTest.aspx", ("txtPostUrl", ""), ("txtData", rq), ("btnPost", "Post")));
-        Assert.Empty(sent);
-        Assert.Contains(WebUtility.HtmlEncode(rq), page);
+        foreach (string url in new[] { "", "http://127.0.0.1:8091/" })
+        {
+            sent = await site.Received(site.Inbox, async () =>
+                page = await site.Submit("BookTest.aspx", ("txtPostUrl", url), ("txtData", rq), ("btnPost", "Post")));
+            Assert.Empty(sent);
+            Assert.Contains(WebUtility.HtmlEncode(rq), page);
+        }
     }
 
     [Fact]
