@@ -28,6 +28,10 @@ namespace ChannelManagerPortal
             SqlDataReader dr = cmd.ExecuteReader();
             DataTable dataTable = new DataTable();
             dataTable.Load(dr);
+
+            if (con.State == ConnectionState.Open)
+                con.Close();
+
             return dataTable;
         }
 

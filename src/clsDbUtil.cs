@@ -242,6 +242,7 @@ namespace ChannelManagerPortal
 
                         this.wsTrn.Rollback();
                     }
+                    bTrans = false;
                 }
                 this.wsCon.Close();
             }

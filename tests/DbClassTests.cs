@@ -19,7 +19,7 @@ public class DbClassTests(SiteFixture site)
     }
 
     [Fact]
-    public void Db_classes_read_wins_xml_read_a_double_and_roll_back_or_commit()
+    public void Db_classes_read_wins_xml_rows_and_a_double_and_roll_back_or_commit()
     {
         string dir = Directory.CreateTempSubdirectory("cmp-db").FullName;
         File.Copy(Path.Combine(site.Root, "src", "bin", "ChannelManagerPortal.dll"), Path.Combine(dir, "ChannelManagerPortal.dll"));
@@ -35,6 +35,8 @@ public class DbClassTests(SiteFixture site)
                     Console.WriteLine(util.FnGetServerName() + "|" + clsDbUtil.SNM + "|" + clsDbUtil.DbNm + "|" + clsDbUtil.Uid + "|" + util.GDSCode + "|" + util.CompID);
                     clsDbAccess db = new clsDbAccess("Server=127.0.0.1,1433;Database=HOTELS;UID=sa;Pwd=hotel;");
                     Console.WriteLine(db.fnSelectDbl("SELECT AMOUNT FROM PMS_RATE WHERE COMPANY_ID='H001' AND ROOM_TYPE='STD' AND RATE_DT='2027/01/05'"));
+                    string onePooled = "Server=127.0.0.1,1433;Database=HOTELS;UID=sa;Pwd=hotel;Max Pool Size=1;Connect Timeout=3;";
+                    Console.WriteLine(new clsDbAccess(onePooled).fnSelectRecords("SELECT * FROM FO_CONT").Rows.Count + "|" + new clsDbAccess(onePooled).fnSelectInt("SELECT 7"));
                     util.wsConString = "Server=127.0.0.1,1433;Database=HOTELS;UID=sa;Pwd=hotel;";
                     foreach (bool commit in new[] { false, true })
                     {
@@ -49,6 +51,6 @@ public class DbClassTests(SiteFixture site)
             }
             """);
         Assert.Equal("", Run("mcs", "-r:ChannelManagerPortal.dll -r:System.Data.dll Caller.cs", dir).Trim());
-        Assert.Equal(new[] { "True|127.0.0.1,1433|PORTAL|sa|STH|PD01", "90", "0", "1" }, Run("mono", "Caller.exe", dir).Trim().Split('\n'));
+        Assert.Equal(new[] { "True|127.0.0.1,1433|PORTAL|sa|STH|PD01", "90", "2|7", "0", "1" }, Run("mono", "Caller.exe", dir).Trim().Split('\n'));
     }
 }
