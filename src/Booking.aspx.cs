@@ -208,6 +208,7 @@ namespace ChannelManagerPortal
 
                     AuthUserID = dt2.Rows[0]["ML_AT"].ToString().Trim();
                     AuthPwd = dt2.Rows[0]["ML_PS"].ToString().Trim();
+                    authenInd = AuthUserID.Length > 0 ? 1 : 0;
                     FromEmailID = dt2.Rows[0]["DF_FR"].ToString().Trim();
                     ToEmailID = dt2.Rows[0]["DF_BC"].ToString().Trim();
 
@@ -519,7 +520,7 @@ namespace ChannelManagerPortal
 
                                             if (intStatus != 9 && intStatus != 2)
                                             {
-                                                if (!strResError1.Trim().Contains("PMS Property Connection failed") || !strResError1.Trim().ToUpper().Contains("TIMEOUT EXPIRED") || !strResError1.Trim().ToUpper().Contains("CONNECTION WAS CLOSED") || !strResError1.Trim().ToUpper().Contains("TIMED OUT") || !strResError1.Trim().ToUpper().Contains("DEADLOCKED ON LOCK RESOURCES") || !strResError1.Trim().ToUpper().Contains("THIS DOCUMENT ALREADY HAS"))
+                                                if (!strResError1.Trim().Contains("PMS Property Connection failed") && !strResError1.Trim().ToUpper().Contains("TIMEOUT EXPIRED") && !strResError1.Trim().ToUpper().Contains("CONNECTION WAS CLOSED") && !strResError1.Trim().ToUpper().Contains("TIMED OUT") && !strResError1.Trim().ToUpper().Contains("DEADLOCKED ON LOCK RESOURCES") && !strResError1.Trim().ToUpper().Contains("THIS DOCUMENT ALREADY HAS"))
                                                 {
                                                     objGDs.UpdateGDSData(CompID, Cmpy_ID, strHotelCd, ObjXml.crGdsDataDt, ObjXml.crGdsDataSNo, 5, wsInit.cHttpPost.wHttpRespCode + "-" + wsInit.cHttpPost.wHttpRespMessage, ObjXml.crUId, true, 0, ObjXml.crGdsDataSNo, uId1, 0);
                                                     objGDs.UpdateGDSLog(CompID, Cmpy_ID, strHotelCd, ObjXml.crGdsDataDt, 5, wsInit.cHttpPost.wHttpRespCode, "", ObjXml.crGdsSNo, uId1);
@@ -925,6 +926,10 @@ namespace ChannelManagerPortal
             {
                 LogFileErr(ex.ToString());
             }
+            finally
+            {
+                sqlCon.Close();
+            }
         }
         private string crFindMode(string crTblName, bool blnMFlag)
         {
@@ -1187,6 +1192,8 @@ namespace ChannelManagerPortal
                     ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
 
                     smtp.Send(mail);
+                    smtp.Dispose();
+                    mail.Dispose();
                 }
             }
             catch (Exception ex)
@@ -1425,7 +1432,7 @@ namespace ChannelManagerPortal
             {
                 string criticalcode = null;
 
-                lock (criticalcode = LogPath)
+                lock (criticalcode = String.Intern(LogPath))
                 {
                     if (Directory.Exists(LogPath) == false)
                     {

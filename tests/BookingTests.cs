@@ -48,12 +48,13 @@ public class BookingTests(SiteFixture site)
     [Theory]
     [InlineData("", "", "0", "Content-Type: text/plain")]                     // WinMail
     [InlineData("mailer", "", "0", "Content-Type: multipart/alternative")]    // CDO
+    [InlineData("mailer", "wrong", "1", null)]                                // CDO over SSL signs in: AUTH refused, no mail
     [InlineData("mailer", "mailpass", "2", "Content-Type: text/html")]        // STARTTLS and AUTH as the SMTP stand-in's user
     [InlineData("mailer", "wrong", "2", null)]                                // AUTH refused: no mail
     public async Task Sth_refused_booking_is_marked_9_and_mailed(string mailUser, string mailPwd, string tls, string mailKind)
     {
-        string id = "SR" + site.Tag + mailUser.Length + mailPwd.Length, answer = null;
-        site.Hotel("UPDATE FO_CONTROL SET ML_AT=@p0, ML_PS=@p1 WHERE COMPANY_ID='H001'", mailUser, mailPwd);
+        string id = "SR" + site.Tag + mailUser.Length + mailPwd.Length + tls, answer = null;
+        site.Hotel("UPDATE FO_CONTROL SET ML_AT=@p0, ML_PS=@p1, NW1_IND=@p2 WHERE COMPANY_ID='H001'", mailUser, mailPwd, tls == "1" ? 1 : 0);
         site.Hotel("UPDATE FO_CONT SET S16_IND=@p0 WHERE COMPANY_ID='H001'", tls);
         string[] mails;
         try
@@ -62,7 +63,7 @@ public class BookingTests(SiteFixture site)
         }
         finally
         {
-            site.Hotel("UPDATE FO_CONTROL SET ML_AT='', ML_PS='' WHERE COMPANY_ID='H001'");
+            site.Hotel("UPDATE FO_CONTROL SET ML_AT='', ML_PS='', NW1_IND=0 WHERE COMPANY_ID='H001'");
             site.Hotel("UPDATE FO_CONT SET S16_IND='0' WHERE COMPANY_ID='H001'");
         }
         Assert.Contains("<Error Type=\"3\" ShortText=\"Tariff Not Available\" />", answer);
