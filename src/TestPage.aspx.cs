@@ -74,7 +74,8 @@ namespace ChannelManagerPortal
             }
             catch (Exception exc)
             {
-
+                dbUtil.wsCloseConnectionMain();
+                LogFileErr(exc.ToString());
             }
             #endregion
         }
@@ -137,6 +138,7 @@ namespace ChannelManagerPortal
                     }
                         else if (strCnMgr == "STM" || strCnMgr == "SYN")
                         {
+                            result = "Inventory is not posted from here for " + strCnMgr;
                         }
                         else
                         {
@@ -175,7 +177,7 @@ namespace ChannelManagerPortal
 
             try
             {
-                lock (docPath)
+                lock (String.Intern(docPath))
                 {
                     if (!Directory.Exists(docPath))
                         Directory.CreateDirectory(docPath);
@@ -253,6 +255,7 @@ namespace ChannelManagerPortal
                         }
                         else if (strCnMgr == "STM" || strCnMgr=="SYN")
                         {
+                            result = "Rate Message is not posted from here for " + strCnMgr;
                         }
                         else
                         {
