@@ -80,8 +80,8 @@ namespace ChannelManagerPortal
            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.ServerCertificateValidationCallback = (sender1, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
             string pattern = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
-            if (pattern.Substring(0, 1).ToString().ToUpper() == "M") isDBool = false;
-            else if (pattern.Substring(0, 1).ToString().ToUpper() == "D") isDBool = true;
+            if (pattern.Substring(0, 1).ToUpper() == "M") isDBool = false;
+            else if (pattern.Substring(0, 1).ToUpper() == "D") isDBool = true;
             string dtTme = string.Empty;
             string CompID = "";
             string Cmpy_ID = "";
@@ -103,7 +103,7 @@ namespace ChannelManagerPortal
                 xmlRequest1.XmlResolver = null;
                 xmlRequest1.LoadXml(sData);
                 string Mon_Yr = System.DateTime.Now.ToString("yyyyMMdd").Substring(0, 6);
-                dbPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
+                dbPath = System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
                 if (!Directory.Exists(dbPath))
                 {
                     Directory.CreateDirectory(dbPath);
@@ -127,7 +127,7 @@ namespace ChannelManagerPortal
                 LogFileErr(Environment.NewLine + "Step A:-");
                 string strfile = "";
 
-                strfile = crFindMode(theDataSet1.Tables[0].TableName.ToString(), false);
+                strfile = crFindMode(theDataSet1.Tables[0].TableName, false);
 
                 XmlNodeList xEle = null;
 
@@ -176,7 +176,7 @@ namespace ChannelManagerPortal
             try
             {
                 GreenwichMeanTime Gmt = new GreenwichMeanTime();
-                string CompID1 = System.Configuration.ConfigurationManager.AppSettings["CompID"].ToString().Trim();
+                string CompID1 = System.Configuration.ConfigurationManager.AppSettings["CompID"].Trim();
                 strSql = "SELECT SR_N,DB_N,US_ID,US_PS,CM_ID FROM YYINTM0100 WHERE COMPANY_ID='" + CompID1 + "' AND CM_HOTEL_ID='" + strHotelCdSql + "' AND A_IND=1";
                 objDb.wsOpenConnectionMain();
                 DataTable dt = objDb.wsGetRowsMain(strSql);
@@ -245,14 +245,14 @@ namespace ChannelManagerPortal
                             xmlRequest1.XmlResolver = null;
                             xmlRequest1.LoadXml(sData);
                             string Mon_Yr = System.DateTime.Now.ToString("yyyyMMdd").Substring(0, 6);
-                            dbPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
+                            dbPath = System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
                             if (!Directory.Exists(dbPath))
                             {
                                 Directory.CreateDirectory(dbPath);
                             }
                             if (sData.Trim().Contains("OTA_HotelResNotifRQ"))
                             {
-                                xmlRequest1.Save(System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr + "\\RES_" + Cmpy_ID + "_" + strHotelCd + "_" + CompID + "_" + curDateTime.Trim() + ".xml");
+                                xmlRequest1.Save(System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr + "\\RES_" + Cmpy_ID + "_" + strHotelCd + "_" + CompID + "_" + curDateTime.Trim() + ".xml");
                             }
                             XmlNodeList xList1 = xmlRequest1.GetElementsByTagName("OTA_HotelResNotifRQ");
 
@@ -291,7 +291,7 @@ namespace ChannelManagerPortal
                                     }
                                     catch (Exception ex)
                                     {
-                                        LogFileErr(Environment.NewLine + ex.Message.ToString());
+                                        LogFileErr(Environment.NewLine + ex.Message);
                                     }
                                 }
                             }
@@ -312,9 +312,9 @@ namespace ChannelManagerPortal
                     ObjXml.crCompanyID = CompID;
                     objGDs.crConString = objDb.ConString;
                     ObjXml.strGdsCode = Cmpy_ID;
-                    ObjXml.rosettApiKey = System.Configuration.ConfigurationManager.AppSettings["ROSETTEAPIKEY"].ToString().Trim();
-                    ObjXml.detectLangKey = System.Configuration.ConfigurationManager.AppSettings["DETECTLANGKEY"].ToString().Trim();
-                    ObjXml.othLang = System.Configuration.ConfigurationManager.AppSettings["OTHLANG"].ToString().Trim();
+                    ObjXml.rosettApiKey = System.Configuration.ConfigurationManager.AppSettings["ROSETTEAPIKEY"].Trim();
+                    ObjXml.detectLangKey = System.Configuration.ConfigurationManager.AppSettings["DETECTLANGKEY"].Trim();
+                    ObjXml.othLang = System.Configuration.ConfigurationManager.AppSettings["OTHLANG"].Trim();
                     string strGDSData = string.Empty;
                     string ResXml = string.Empty;
                     try
@@ -334,7 +334,7 @@ namespace ChannelManagerPortal
                             StringReader theReader = new StringReader(GDS_Data);
                             theDataSet.ReadXml(theReader);
                             DataTable dtMessage = new DataTable();
-                            string strType = crFindMode(theDataSet.Tables[0].TableName.ToString(), false);
+                            string strType = crFindMode(theDataSet.Tables[0].TableName, false);
 
                             try
                             {
@@ -435,7 +435,7 @@ namespace ChannelManagerPortal
                                             string strResError1 = "";
                                             foreach (DataTable dt1 in theDataSet1.Tables)
                                             {
-                                                dtMessage = (DataTable)dt1;
+                                                dtMessage = dt1;
                                                 if (dtMessage.TableName.Trim() == "Error")
                                                 {
                                                     strResError1 = dtMessage.Rows[0]["ShortText"].ToString().Trim();
@@ -464,7 +464,7 @@ namespace ChannelManagerPortal
                                             }
 
                                             string Mon_Yr = System.DateTime.Now.ToString("yyyyMMdd").Substring(0, 6);
-                                            dbPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
+                                            dbPath = System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
                                             if (strResError1 == "")
                                                 crFindResDetail(strPostData, CompID, Cmpy_ID, strHotelCd, curDtTme);
                                             else
@@ -510,7 +510,7 @@ namespace ChannelManagerPortal
                                             string strResError1 = "";
                                             foreach (DataTable dt1 in theDataSet1.Tables)
                                             {
-                                                dtMessage = (DataTable)dt1;
+                                                dtMessage = dt1;
                                                 if (dtMessage.TableName.Trim() == "Error")
                                                 {
                                                     strResError1 = dtMessage.Rows[0]["ShortText"].ToString().Trim();
@@ -586,7 +586,7 @@ namespace ChannelManagerPortal
                         xmlRequest1.LoadXml(sData);
 
                         string Mon_Yr = System.DateTime.Now.ToString("yyyyMMdd").Substring(0, 6);
-                        dbPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
+                        dbPath = System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
                         if (!Directory.Exists(dbPath))
                         {
                             Directory.CreateDirectory(dbPath);
@@ -594,7 +594,7 @@ namespace ChannelManagerPortal
                         StringReader theReader1 = new StringReader(sData);
                         DataSet theDataSet1 = new DataSet();
                         theDataSet1.ReadXml(theReader1);
-                        string strfile = crFindMode(theDataSet1.Tables[0].TableName.ToString(), false);
+                        string strfile = crFindMode(theDataSet1.Tables[0].TableName, false);
                         XmlNodeList xList1 = null;
 
                         if (strfile != "C")
@@ -668,7 +668,7 @@ namespace ChannelManagerPortal
 
                         }
 
-                        xmlRequest1.Save(System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr + "\\RES_" + Cmpy_ID + "_" + strHotelCd + "_" + CompID + "_" + curDateTime.Trim() + ".xml");
+                        xmlRequest1.Save(System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr + "\\RES_" + Cmpy_ID + "_" + strHotelCd + "_" + CompID + "_" + curDateTime.Trim() + ".xml");
                         if (sqlCon.State == ConnectionState.Closed) sqlCon.Open();
 
                         string strResBooking = "";
@@ -681,7 +681,7 @@ namespace ChannelManagerPortal
 
                         string strPostData11 = xList1[0].OuterXml;
                         string strPostData21 = "";
-                        StringReader theReader2 = new StringReader(xmlRequest1.OuterXml.ToString());
+                        StringReader theReader2 = new StringReader(xmlRequest1.OuterXml);
                         DataSet theDataSet2 = new DataSet();
                         theDataSet2.ReadXml(theReader2);
                         DataTable dtMessage2 = new DataTable();
@@ -728,13 +728,13 @@ namespace ChannelManagerPortal
                             }
                             catch (Exception ex)
                             {
-                                LogFileErr(Environment.NewLine + ex.Message.ToString());
+                                LogFileErr(Environment.NewLine + ex.Message);
                             }
                             lcResSts = "2";
                         }
                         catch (Exception ex)
                         {
-                            LogFileErr("INSERT GDS DATA ERROR" + ex.Message.ToString());
+                            LogFileErr("INSERT GDS DATA ERROR" + ex.Message);
                         }
 
                         clsInterCHMGR ObjXml = new clsInterCHMGR();
@@ -746,9 +746,9 @@ namespace ChannelManagerPortal
                         ObjXml.crUId = uId1;
                         ObjXml.strGdsCode = Cmpy_ID;
                         ObjXml.crGDSCde = Cmpy_ID;
-                        ObjXml.rosettApiKey = System.Configuration.ConfigurationManager.AppSettings["ROSETTEAPIKEY"].ToString().Trim();
-                        ObjXml.detectLangKey = System.Configuration.ConfigurationManager.AppSettings["DETECTLANGKEY"].ToString().Trim();
-                        ObjXml.othLang = System.Configuration.ConfigurationManager.AppSettings["OTHLANG"].ToString().Trim();
+                        ObjXml.rosettApiKey = System.Configuration.ConfigurationManager.AppSettings["ROSETTEAPIKEY"].Trim();
+                        ObjXml.detectLangKey = System.Configuration.ConfigurationManager.AppSettings["DETECTLANGKEY"].Trim();
+                        ObjXml.othLang = System.Configuration.ConfigurationManager.AppSettings["OTHLANG"].Trim();
                         ObjXml.isLangconvert = LOC_UID;
                         if (isDBool)
                             ObjXml.crGdsDataDt =
@@ -788,7 +788,7 @@ namespace ChannelManagerPortal
                                 }
                                 foreach (DataTable dt1 in theResDataSet.Tables)
                                 {
-                                    dtMessage1 = (DataTable)dt1;
+                                    dtMessage1 = dt1;
                                     if (dtMessage1.TableName.Trim() == "Error")
                                     {
                                         strResError1 = dtMessage1.Rows[0]["ShortText"].ToString().Trim();
@@ -846,7 +846,7 @@ namespace ChannelManagerPortal
                                 DataTable dt1 = new DataTable();
                                 foreach (DataTable dt3 in theResDataSet.Tables)
                                 {
-                                    dt1 = (DataTable)dt3;
+                                    dt1 = dt3;
                                     if (dt1.TableName.Trim() == "Error")
                                     {
                                         intStatus = 9;
@@ -976,7 +976,7 @@ namespace ChannelManagerPortal
             DataSet theDataSet = new DataSet();
             theDataSet.ReadXml(theReader);
 
-            string strType = crFindMode(theDataSet.Tables[0].TableName.ToString(), true);
+            string strType = crFindMode(theDataSet.Tables[0].TableName, true);
 
             if (strType != "C")
             {
@@ -1006,7 +1006,7 @@ namespace ChannelManagerPortal
             }
 
             string Mon_Yr = System.DateTime.Now.ToString("yyyyMMdd").Substring(0, 6);
-            string dbPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
+            string dbPath = System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr;
             string strLogPostData = System.DateTime.Now.ToString("yyyyMMdd") + System.DateTime.Now.Hour.ToString() + System.DateTime.Now.Minute.ToString() + System.DateTime.Now.Second.ToString();
             if (curDateTime != "")
             {
@@ -1055,15 +1055,15 @@ namespace ChannelManagerPortal
                         {
                             ResponseSts = 2;
                             if (o.Attributes.GetNamedItem("Code") != null)
-                                ResResponse = ResResponse + "ERROR Code:" + o.Attributes.GetNamedItem("Code").InnerText.ToString();
+                                ResResponse = ResResponse + "ERROR Code:" + o.Attributes.GetNamedItem("Code").InnerText;
                             if (o.Attributes.GetNamedItem("Type") != null)
-                                ResResponse = ResResponse + "ERROR Type:" + o.Attributes.GetNamedItem("Type").InnerText.ToString();
+                                ResResponse = ResResponse + "ERROR Type:" + o.Attributes.GetNamedItem("Type").InnerText;
                             if (o.Attributes.GetNamedItem("RecordID") != null)
-                                ResResponse = ResResponse + "ERROR Record Id:" + o.Attributes.GetNamedItem("RecordID").InnerText.ToString();
+                                ResResponse = ResResponse + "ERROR Record Id:" + o.Attributes.GetNamedItem("RecordID").InnerText;
                             if (o.Attributes.GetNamedItem("Status") != null)
-                                ResResponse = ResResponse + "ERROR Status:" + o.Attributes.GetNamedItem("Status").InnerText.ToString();
+                                ResResponse = ResResponse + "ERROR Status:" + o.Attributes.GetNamedItem("Status").InnerText;
                             if (o.Attributes.GetNamedItem("ShortText") != null)
-                                ResResponse = ResResponse + "ERROR Text:" + o.Attributes.GetNamedItem("ShortText").InnerText.ToString();
+                                ResResponse = ResResponse + "ERROR Text:" + o.Attributes.GetNamedItem("ShortText").InnerText;
                         }
                     }
                 }
@@ -1103,7 +1103,7 @@ namespace ChannelManagerPortal
                         CDO.Configuration objPagerConfig = new CDO.Configuration();
                         objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/smtpserver"].Value = SMTPIP;
                         objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/sendusing"].Value = 2;
-                        objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/smtpserverport"].Value = (SMTPPort);
+                        objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/smtpserverport"].Value = SMTPPort;
                         objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/sendusername"].Value = AuthUserID;
                         objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/sendpassword"].Value = AuthPwd;
                         objPagerConfig.Fields["http://schemas.microsoft.com/cdo/configuration/smtpauthenticate"].Value = mailAuth;
@@ -1129,7 +1129,7 @@ namespace ChannelManagerPortal
                                     objPagerConfig.Fields[i].Value = AuthPwd;
                                     break;
                                 case "http://schemas.microsoft.com/cdo/configuration/smtpserverport":
-                                    objPagerConfig.Fields[i].Value = (SMTPPort);
+                                    objPagerConfig.Fields[i].Value = SMTPPort;
                                     break;
                                 case "http://schemas.microsoft.com/cdo/configuration/smtpusessl":
                                     if (SSLInd == 1)
@@ -1142,7 +1142,7 @@ namespace ChannelManagerPortal
 
                         StringBuilder sb = new StringBuilder();
 
-                        ((IConfiguration)objPagerConfig).Fields.Update();
+                        objPagerConfig.Fields.Update();
                         Message objMessage = new Message();
                         objMessage.Configuration = objPagerConfig;
                         objMessage.MimeFormatted = true;
@@ -1181,10 +1181,10 @@ namespace ChannelManagerPortal
                     mail.IsBodyHtml = true;
 
                     //Create a version of your mail in HTML
-                    AlternateView av = AlternateView.CreateAlternateViewFromString(bodyss.ToString(), null, "text/html");
+                    AlternateView av = AlternateView.CreateAlternateViewFromString(bodyss, null, "text/html");
                     mail.AlternateViews.Add(av);
 
-                    SmtpClient smtp = new SmtpClient(SMTPIP.Trim(), Convert.ToInt32(SMTPPort));
+                    SmtpClient smtp = new SmtpClient(SMTPIP.Trim(), SMTPPort);
                     smtp.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
                     smtp.Credentials = new NetworkCredential(AuthUserID, AuthPwd);
                     smtp.EnableSsl = true;
@@ -1200,9 +1200,9 @@ namespace ChannelManagerPortal
             {
 
                 if (isTls == "1")
-                    LogFileErr("Error in TLS MAIL:" + ex.Message.ToString());
+                    LogFileErr("Error in TLS MAIL:" + ex.Message);
                 else
-                LogFileErr("Error in CDO MAILLOG:" + ex.Message.ToString());
+                LogFileErr("Error in CDO MAILLOG:" + ex.Message);
 
             }
         }
@@ -1239,7 +1239,7 @@ namespace ChannelManagerPortal
                     "<td style='font-weight:bold'>Message: </td>" +
                     "<td>" + strSubj + "</td></tr>" +
                     "<tr><td style='font-weight:bold'>Failure reason: </td>" +
-                    "<td>" + failedRsn.ToString() + ".</td></tr>");
+                    "<td>" + failedRsn + ".</td></tr>");
                 if (lcResSts == "")
                     strMessageTxt
                         .Append("<tr><td style='font-weight:bold'>Additional Info: </td>" +
@@ -1305,7 +1305,7 @@ namespace ChannelManagerPortal
             DataSet theDataSet = new DataSet();
             theDataSet.ReadXml(theReader);
 
-            string strType = crFindMode(theDataSet.Tables[0].TableName.ToString(), true);
+            string strType = crFindMode(theDataSet.Tables[0].TableName, true);
             string strResRS = "";
             string Rstimestamp = "";
             string strLogPostData = System.DateTime.Now.ToString("yyyyMMdd") + System.DateTime.Now.Hour.ToString() + System.DateTime.Now.Minute.ToString() + System.DateTime.Now.Second.ToString(); ;
@@ -1362,13 +1362,13 @@ namespace ChannelManagerPortal
                         ResIDnode.SetAttribute("ResID_Value", crsNo);
                         ResIDsnode.AppendChild(ResIDnode);
 
-                        strResRS = xmlreqst.InnerXml.ToString();
+                        strResRS = xmlreqst.InnerXml;
 
                     }
                 }
                 else if (strType == "C")
                 {
-                    strResRS = resXML.ToString();
+                    strResRS = resXML;
                     if (theDataSet.Tables["UniqueID"].Rows.Count != 0)
                     {
                         if (theDataSet.Tables["UniqueID"].Rows[0]["Type"].ToString().Trim() == "14")
@@ -1426,8 +1426,8 @@ namespace ChannelManagerPortal
         //Flush data in file
         public void LogFileErr(string Logerrors)
         {
-            string LogPath = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "/LogFile";
-            string SerLogMsg = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "/LogFile/InvSyncLog.txt";
+            string LogPath = System.AppDomain.CurrentDomain.BaseDirectory + "/LogFile";
+            string SerLogMsg = System.AppDomain.CurrentDomain.BaseDirectory + "/LogFile/InvSyncLog.txt";
             try
             {
                 string criticalcode = null;

@@ -42,7 +42,7 @@ namespace ChannelManagerPortal
             mEdDate = dtStart.ToString("yyyyMM");
 
             dbUtil = new clsDbUtil();
-            compID = ConfigurationManager.AppSettings["CompID"].ToString().Trim();
+            compID = ConfigurationManager.AppSettings["CompID"].Trim();
 
             #region "Default Value Fill"
             try
@@ -93,11 +93,11 @@ namespace ChannelManagerPortal
                 string sSql;
 
                 clsDbUtil dbUtil = new clsDbUtil();
-                string compID = ConfigurationManager.AppSettings["CompID"].ToString().Trim();
+                string compID = ConfigurationManager.AppSettings["CompID"].Trim();
                 #endregion
 
                 #region "Logic"
-                strHotelCd = ddlHCode.SelectedValue.ToString().Trim();
+                strHotelCd = ddlHCode.SelectedValue.Trim();
 
                 LogFileErr("Step 1:strHotelCd:-" + strHotelCd);
                 if (strHotelCd != "")
@@ -171,9 +171,9 @@ namespace ChannelManagerPortal
         #region "Error Log File"
         public void LogFileErr(string Logerrors)
         {
-            string docPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "/LogFile";
+            string docPath = AppDomain.CurrentDomain.BaseDirectory + "/LogFile";
 
-            string sFile = AppDomain.CurrentDomain.BaseDirectory.ToString() + "/LogFile/InvSyncLog.txt";
+            string sFile = AppDomain.CurrentDomain.BaseDirectory + "/LogFile/InvSyncLog.txt";
 
             try
             {
@@ -209,11 +209,11 @@ namespace ChannelManagerPortal
                 string sSql;
 
                 clsDbUtil dbUtil = new clsDbUtil();
-                string compID = ConfigurationManager.AppSettings["CompID"].ToString().Trim();
+                string compID = ConfigurationManager.AppSettings["CompID"].Trim();
                 #endregion
 
                 #region "Logic"
-                strHotelCd = ddlHCodeRate.SelectedValue.ToString().Trim();
+                strHotelCd = ddlHCodeRate.SelectedValue.Trim();
 
                 LogFileErr("Step 1:strHotelCd:-" + strHotelCd);
 

@@ -7,12 +7,7 @@ using System.Net.Mail;
 
 namespace CDO
 {
-    public interface IConfiguration
-    {
-        Fields Fields { get; }
-    }
-
-    public class Configuration : IConfiguration
+    public class Configuration
     {
         private readonly Fields crFields = new Fields();
         public Fields Fields { get { return crFields; } }
