@@ -22,7 +22,6 @@ namespace ChannelManagerPortal
         #region "Page Load"
         protected void Page_Load(object sender, EventArgs e)
         {
-            string dt1 = DateTime.Now.ToString("yyyyMMdd").Substring(0, 6);
         }
         #endregion
 

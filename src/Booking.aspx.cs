@@ -32,9 +32,6 @@ namespace ChannelManagerPortal
         private string strSql = string.Empty;
         private XmlDocument xmlResponse = new XmlDocument();
         private XmlNode  ndEcho = null;
-        private Int32 ResSts = 0;
-        private string strEchoTkn = string.Empty;
-        private string strResponse = string.Empty;
         clsDbUtil objDb = new clsDbUtil();
         string SMTPIP = "";
         int SMTPPort = 0;
@@ -50,7 +47,6 @@ namespace ChannelManagerPortal
         String gstNm = "";
         string isTls = "";
         string chnlMgrCRSNo = "";
-        string bookingNo = "";
         string rmType = "";
         string rtType = "";
         string chkIn = "";
@@ -58,11 +54,8 @@ namespace ChannelManagerPortal
         string HotelName = "";
         string rtPlanCode = "";
         string lcResSts = "";
-        string MSGID ="";
         private int ResponseSts = 0;
-        String ResEchoTkn = string.Empty;
         private String ResResponse = string.Empty;
-        string isTLS = "";
         public static bool isDBool = false;
         private string sData = "";
         private string resMode = "";
@@ -76,24 +69,17 @@ namespace ChannelManagerPortal
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            string filepath = "";
            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.ServerCertificateValidationCallback = (sender1, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
             string pattern = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
             if (pattern.Substring(0, 1).ToUpper() == "M") isDBool = false;
             else if (pattern.Substring(0, 1).ToUpper() == "D") isDBool = true;
-            string dtTme = string.Empty;
-            string CompID = "";
-            string Cmpy_ID = "";
-            string CHMGRType = "";
-            XmlDocument xmlRequest = new XmlDocument();
 
 
             Page.Request.ContentType = "text/xml";
             StreamReader sRV = new StreamReader(Page.Request.InputStream);
             sData = sRV.ReadToEnd();
             string HotelCode = "";
-            string CMID = "";
             string dbPath = "";
             DataTable dt2 = new DataTable();
 
@@ -111,7 +97,6 @@ namespace ChannelManagerPortal
                 StringReader theReader1 = new StringReader(sData);
                 DataSet theDataSet1 = new DataSet();
                 theDataSet1.ReadXml(theReader1);
-                DataTable dtMessage1 = new DataTable();
                 try
                 {
                     dt2 = theDataSet1.Tables["BasicPropertyInfo"];
@@ -120,16 +105,13 @@ namespace ChannelManagerPortal
                         HotelCode = dt2.Rows[0]["HotelCode"].ToString().Trim();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    CMID = "";
                 }
                 LogFileErr(Environment.NewLine + "Step A:-");
                 string strfile = "";
 
                 strfile = crFindMode(theDataSet1.Tables[0].TableName, false);
-
-                XmlNodeList xEle = null;
 
                 fnCreateGDSData(HotelCode);
             }
@@ -146,29 +128,18 @@ namespace ChannelManagerPortal
         private void fnCreateGDSData(string strHotelCd)
         {
             string dbPath = "";
-            string COMPANY_ID = "";
             string LOC_UID = "";
-            String strDt = String.Empty;
-            string dtTme = string.Empty;
 
             Int32 intSNo = 0;
-            string GDS_Data1 = "";
 
             string uniqueId = "";
             string createdatetime = "";
             string GDS_Data = string.Empty;
             string CompID = "";
             string Cmpy_ID = "";
-            string CHMGRType = "";
-            string strGDSLogSNo = "";
-            string strGDSDataSNo = "";
             string strLogDt = "";
-            string uId = "";
-            string strGDSDataDt = "";
             string strPostData = "";
             string strURL = "";
-            string lcRspCde = "";
-            string CMID = "";
             string curDtTme = "";
             string strFileName = "";
             string strHotelCdSql = (strHotelCd ?? "").Replace("'", "''");
@@ -260,7 +231,6 @@ namespace ChannelManagerPortal
                             {
                                 for (Int32 index0 = 0; index0 < xList1.Count; index0++)
                                 {
-                                    XmlNodeList xList11 = xmlRequest1.GetElementsByTagName("BasicPropertyInfo");
                                     string lcGmtTime2 = Gmt.fnGetGMT(GreenwichMeanTime.wGMT.Date, lcGmtTime, ref lcGmtTime1);
                                     strSql = "SELECT " + lcGmtTime2 + "";
                                     strLogDt = objDb.wsGetVal(strSql);
@@ -315,8 +285,6 @@ namespace ChannelManagerPortal
                     ObjXml.rosettApiKey = System.Configuration.ConfigurationManager.AppSettings["ROSETTEAPIKEY"].Trim();
                     ObjXml.detectLangKey = System.Configuration.ConfigurationManager.AppSettings["DETECTLANGKEY"].Trim();
                     ObjXml.othLang = System.Configuration.ConfigurationManager.AppSettings["OTHLANG"].Trim();
-                    string strGDSData = string.Empty;
-                    string ResXml = string.Empty;
                     try
                     {
                         ObjXml.crGdsDataDt = strLogDt;
@@ -562,7 +530,7 @@ namespace ChannelManagerPortal
                                         GetInventorySTH objGetInv = new GetInventorySTH();
                                         objGetInv.crConString = objDb.wsConString;
                                         
-                                        var strRes3 = objGetInv.crInvSTHPartial(CompID, Cmpy_ID, strHotelCd);
+                                        objGetInv.crInvSTHPartial(CompID, Cmpy_ID, strHotelCd);
                                     }
                                 }
                             }
@@ -570,9 +538,6 @@ namespace ChannelManagerPortal
                     }
                     catch (Exception ex)
                     {
-                        string errormsg = "";
-                        if (ex.ToString().Length > 30)
-                            errormsg = ex.ToString().Substring(0, 30);
                         LogFileErr(Environment.NewLine + ex.ToString() + "~" + ex.StackTrace);
                     }
                 }
@@ -601,8 +566,6 @@ namespace ChannelManagerPortal
                             xList1 = xmlRequest1.GetElementsByTagName("BasicPropertyInfo");
 
                         DataTable dtMessage1 = new DataTable();
-                        XmlNodeList xEle = null;
-                        int index0 = 0;
 
                         dtMessage1 = theDataSet1.Tables["PersonName"];
                         gstNm = dtMessage1.Rows[0]["GivenName"].ToString().Trim() + " " + dtMessage1.Rows[0]["SurName"].ToString().Trim();
@@ -638,10 +601,8 @@ namespace ChannelManagerPortal
                                     }
 
                                 }
-                                catch (Exception ex89)
+                                catch (Exception)
                                 {
-                                    string er1 = ex89.ToString();
-
                                 }
                                 if (dtMessage1.Rows[0]["RatePlanCode"] != null)
                                 {
@@ -671,7 +632,6 @@ namespace ChannelManagerPortal
                         xmlRequest1.Save(System.AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\ReservationXml\\RES_" + Mon_Yr + "\\RES_" + Cmpy_ID + "_" + strHotelCd + "_" + CompID + "_" + curDateTime.Trim() + ".xml");
                         if (sqlCon.State == ConnectionState.Closed) sqlCon.Open();
 
-                        string strResBooking = "";
                         if (strfile == "N")
                             xList1 = xmlRequest1.GetElementsByTagName("OTA_HotelResNotifRQ");
                         else if (strfile == "A")
@@ -700,12 +660,6 @@ namespace ChannelManagerPortal
                         strLogDt = objDb.wsGetVal(strSql);
                         try
                         {
-                            int lcBkgPrcsVrsn = 0;
-                            if (strfile == "N")
-                                lcBkgPrcsVrsn = 1;
-                            else if (strfile == "A")
-                                lcBkgPrcsVrsn = 2;
-
                             string lcGmtTime4 = Gmt.fnGetGMT(GreenwichMeanTime.wGMT.Date, lcGmtTime, ref lcGmtTime1);
                             strSql = "SELECT " + lcGmtTime4 + "";
                             curDtTme = objDb.wsGetVal(strSql);
@@ -764,7 +718,6 @@ namespace ChannelManagerPortal
                         {
                             if (ObjXml.crGDSCde != null && ObjXml.crLogDt != null)
                             {
-                                lcRspCde = "";
                                 strPostData = ObjXml.crData;
                                 strURL = ObjXml.crPostURL;
 
@@ -911,7 +864,7 @@ namespace ChannelManagerPortal
                         Response.Write(strError);
                         GetInventoryCHMGR objInv = new GetInventoryCHMGR();
                         objInv.crConString = objDb.wsConString;
-                        var strRes = objInv.crInvCHMGRPartial(CompID, Cmpy_ID, strHotelCd);
+                        objInv.crInvCHMGRPartial(CompID, Cmpy_ID, strHotelCd);
                     }
                     else
                     {
@@ -1081,16 +1034,12 @@ namespace ChannelManagerPortal
             {
                 WinMail.ClsMail ObjMail = new WinMail.ClsMail();
                 string failedBkgDetail = "";
-                string[] strAdd;
                 string strSub;
-                int loopCounter;
 
-                String lcDate = "";
                 if (WPosting.Trim().Length > 0)
                 {
                     ErrMsg = WPosting;
                 }
-                lcDate = " The below Error occured in GDSSync.  at " + DateTime.Now.ToString("dd-MM-yyyy hh:mm") + Environment.NewLine + Environment.NewLine;
                 failedBkgDetail = ErrMsg;
                 strSub = "STAAH Reservation failed to create in PMS";
                 if (isTls != "2")
@@ -1140,8 +1089,6 @@ namespace ChannelManagerPortal
                             }
                         }
 
-                        StringBuilder sb = new StringBuilder();
-
                         objPagerConfig.Fields.Update();
                         Message objMessage = new Message();
                         objMessage.Configuration = objPagerConfig;
@@ -1172,8 +1119,7 @@ namespace ChannelManagerPortal
                 }
                 else
                 {
-                    var bodyss = "";
-                    bodyss = fnBuildFailureMail(failedBkgDetail, resMode);
+                    var bodyss = fnBuildFailureMail(failedBkgDetail, resMode);
                     MailMessage mail = new MailMessage(FromEmailID, ToEmailID);
 
 
@@ -1288,7 +1234,7 @@ namespace ChannelManagerPortal
 
                 strMessageTxt.Append("<tr><td colspan='5' style='padding-top:40px'>" + "Note: This is a system generated email " + "</td></tr>" + " </table>");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return strMessageTxt.ToString();
@@ -1430,9 +1376,7 @@ namespace ChannelManagerPortal
             string SerLogMsg = System.AppDomain.CurrentDomain.BaseDirectory + "/LogFile/InvSyncLog.txt";
             try
             {
-                string criticalcode = null;
-
-                lock (criticalcode = String.Intern(LogPath))
+                lock (String.Intern(LogPath))
                 {
                     if (Directory.Exists(LogPath) == false)
                     {

@@ -22,24 +22,13 @@ namespace ChannelManagerPortal
 {
     public partial class TestPage : System.Web.UI.Page
     {
-        string sCon = ConfigurationManager.ConnectionStrings["ConStr"].ToString();
-
         #region "Page Load"
         protected void Page_Load(object sender, EventArgs e)
         {
-            string mStDate;
-            string mEdDate;
             clsDbUtil dbUtil;
             string compID;
             string CrPid;
             DataTable dtPid;
-
-            DateTime dtStart = DateTime.Now;
-            mStDate = dtStart.ToShortDateString();
-
-            dtStart = DateTime.Now;
-            dtStart = dtStart.AddMonths(-1);
-            mEdDate = dtStart.ToString("yyyyMM");
 
             dbUtil = new clsDbUtil();
             compID = ConfigurationManager.AppSettings["CompID"].Trim();
@@ -191,7 +180,7 @@ namespace ChannelManagerPortal
                         File.AppendAllText(sFile, "Date :" + DateTime.Now.ToString() + Environment.NewLine + Logerrors);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
