@@ -141,7 +141,7 @@ namespace ChannelManagerPortal
             string strPostData = "";
             string strURL = "";
             string curDtTme = "";
-            string strFileName = "";
+            string strConString = "";
             string strHotelCdSql = (strHotelCd ?? "").Replace("'", "''");
 
             try
@@ -154,9 +154,9 @@ namespace ChannelManagerPortal
                 objDb.wsCloseConnectionMain();
                 if (dt.Rows.Count > 0)
                 {
-                    strFileName = "Server=" + dt.Rows[0]["SR_N"].ToString().Trim() + ";" + "Database=" + dt.Rows[0]["DB_N"].ToString().Trim() + ";" +
+                    strConString = "Server=" + dt.Rows[0]["SR_N"].ToString().Trim() + ";" + "Database=" + dt.Rows[0]["DB_N"].ToString().Trim() + ";" +
                                 "UID =" + dt.Rows[0]["US_ID"].ToString().Trim() + "; " + "Pwd=" + dt.Rows[0]["US_PS"].ToString().Trim() + ";Max pool size=100;Pooling=yes;Connection Timeout=900;MultipleActiveResultSets=true;";
-                    objDb.wsConString = strFileName;
+                    objDb.wsConString = strConString;
                     Cmpy_ID = dt.Rows[0]["CM_ID"].ToString().Trim();
                 }
                 else
@@ -194,7 +194,7 @@ namespace ChannelManagerPortal
                 strSql = "SELECT SM_ID,SM_PR, ML_AT,ML_PS,DF_BC,DF_FR,NW1_IND FROM FO_CONTROL " +
                             "WHERE COMPANY_ID='" + CompID + "'";
 
-                string lcGmtTime = Gmt.fnGetGMTTime(CompID, strFileName, "1");
+                string lcGmtTime = Gmt.fnGetGMTTime(CompID, strConString, "1");
 
                 string lcGmtTime1 = "";
                 string lcGmtDateTime = Gmt.fnGetGMT(GreenwichMeanTime.wGMT.DateTime, lcGmtTime, ref lcGmtTime1);
@@ -1373,7 +1373,7 @@ namespace ChannelManagerPortal
         public void LogFileErr(string Logerrors)
         {
             string LogPath = System.AppDomain.CurrentDomain.BaseDirectory + "/LogFile";
-            string SerLogMsg = System.AppDomain.CurrentDomain.BaseDirectory + "/LogFile/InvSyncLog.txt";
+            string LogFilePath = System.AppDomain.CurrentDomain.BaseDirectory + "/LogFile/InvSyncLog.txt";
             try
             {
                 lock (String.Intern(LogPath))
@@ -1382,15 +1382,15 @@ namespace ChannelManagerPortal
                     {
                         Directory.CreateDirectory(LogPath);
                     }
-                    if (!File.Exists(SerLogMsg))
+                    if (!File.Exists(LogFilePath))
                     {
-                        using (StreamWriter sw = File.CreateText(SerLogMsg))
+                        using (StreamWriter sw = File.CreateText(LogFilePath))
                         {
-                            sw.WriteLine(File.GetLastWriteTime(SerLogMsg) + Environment.NewLine + SerLogMsg + Environment.NewLine + Logerrors);
+                            sw.WriteLine(File.GetLastWriteTime(LogFilePath) + Environment.NewLine + LogFilePath + Environment.NewLine + Logerrors);
                         }
                     }
                     else
-                        File.AppendAllText(SerLogMsg, "Date :" + DateTime.Now.ToString() + Environment.NewLine + Logerrors);
+                        File.AppendAllText(LogFilePath, "Date :" + DateTime.Now.ToString() + Environment.NewLine + Logerrors);
                 }
 
             }

@@ -233,14 +233,14 @@ namespace ChannelManagerPortal
 
                         if (strCnMgr == "STH")
                         {
-                            GetRateMsgSTH sthInv = new GetRateMsgSTH();
-                            sthInv.crConString = dbUtil.wsConString;
+                            GetRateMsgSTH sthRate = new GetRateMsgSTH();
+                            sthRate.crConString = dbUtil.wsConString;
 
                         LogFileErr("Step4:");
                         if (chkFullRate.Checked)
-                            result = sthInv.crRateMsgSTH(strWinHC, strCnMgr, strHotelCd,"F");
+                            result = sthRate.crRateMsgSTH(strWinHC, strCnMgr, strHotelCd,"F");
                         else
-                            result = sthInv.crRateMsgSTH(strWinHC, strCnMgr, strHotelCd,"");
+                            result = sthRate.crRateMsgSTH(strWinHC, strCnMgr, strHotelCd,"");
                         }
                         else if (strCnMgr == "STM" || strCnMgr=="SYN")
                         {
@@ -248,15 +248,15 @@ namespace ChannelManagerPortal
                         }
                         else
                         {
-                            GetRateMsgCHMGR chmgInv = new GetRateMsgCHMGR();
-                            chmgInv.crConString = dbUtil.wsConString;
+                            GetRateMsgCHMGR chmgRate = new GetRateMsgCHMGR();
+                            chmgRate.crConString = dbUtil.wsConString;
 
                         LogFileErr("Step4:");
 
                         if (chkFullRate.Checked)
-                            result = chmgInv.crRateMsgCHMGR(strWinHC, strCnMgr, strHotelCd,"F");
+                            result = chmgRate.crRateMsgCHMGR(strWinHC, strCnMgr, strHotelCd,"F");
                         else
-                            result = chmgInv.crRateMsgCHMGR(strWinHC, strCnMgr, strHotelCd,"");
+                            result = chmgRate.crRateMsgCHMGR(strWinHC, strCnMgr, strHotelCd,"");
                         }
 
                     if (result == "")
